@@ -31,6 +31,12 @@ namespace selrivia.CloudCpmputerN.MessageHandlers
 
         #endregion
 
+        /// <summary>
+        /// 本处理器以 msg / errorMsg 参数名创建统一响应
+        /// </summary>
+        private UnifiedResponse CreateUnifiedResponse(string action, bool success, object? data = null, string? msg = null, string? errorMsg = null)
+            => base.CreateUnifiedResponse(action, success, data, msg, errorMsg);
+
         #region 属性
 
         /// <summary>

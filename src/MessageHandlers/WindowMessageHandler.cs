@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using selrivia.CloudCpmputerN.MessageHandling;
 using Newtonsoft.Json;
 
 namespace selrivia.CloudCpmputerN.MessageHandlers
@@ -28,6 +27,12 @@ namespace selrivia.CloudCpmputerN.MessageHandlers
         /// 处理器名称
         /// </summary>
         public override string HandlerName => "窗口操作处理器";
+
+        /// <summary>
+        /// 本处理器以 actionType 参数名创建统一响应
+        /// </summary>
+        private UnifiedResponse CreateUnifiedResponse(string actionType, bool success, object? data = null, string? message = null, string? error = null)
+            => base.CreateUnifiedResponse(actionType, success, data, message, error);
         
         /// <summary>
         /// 异步处理窗口操作消息

@@ -49,6 +49,8 @@ namespace selrivia.CloudCpmputerN.Services
         public WebViewService(ILogger logger, CloudSDK.CloudStreamClient cloudClient)
         {
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
+            this.cloudClient = cloudClient;
+            SubscribeToCloudClientEvents();
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+namespace selrivia.CloudCpmputerN.Services
+{
+    /// <summary>
+    /// URL 匹配类型
+    /// </summary>
+    public enum MatchType
+    {
+        Exact,
+        Contains
+    }
+}

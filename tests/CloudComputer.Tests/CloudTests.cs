@@ -1,0 +1,123 @@
+using System.Collections.Generic;
+using CloudComputer.Common;
+using Newtonsoft.Json.Linq;
+using selrivia.CloudCpmputerN;
+using selrivia.CloudCpmputerN.CloudSDK;
+using selrivia.CloudCpmputerN.Common.Log;
+
+namespace CloudComputer.Tests
+{
+    public class CloudTests
+    {
+        private sealed class RecordingLogger : ILogger
+        {
+            public readonly List<string> Lines = new List<string>();
+            public void LogMessage(string message) { lock (Lines) Lines.Add(message); }
+            public void LogMessage(LogLevel level, string message) => LogMessage(message);
+            public void LogDebug(string message) => LogMessage(message);
+            public void LogInfo(string message) => LogMessage(message);
+            public void LogWarning(string message) => LogMessage(message);
+            public void LogError(string message) => LogMessage(message);
+            public void LogFatal(string message) => LogMessage(message);
+            public bool IsEnabled(LogLevel level) => true;
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void StartupInitialisesTheSdkAgainstTheServerAndCompletesEitherWay(bool serverUp)
+        {
+            var log = new RecordingLogger();
+            using (serverUp ? new StubServer() : null)
+            using (var form = new StartupForm(log))
+            {
+                TestHost.Wait(new ApplicationRuntime(log).InitializeAsync(form).ContinueWith(t => true));
+                try
+                {
+                    var word = serverUp ? "成功" : "失败";
+                    Assert.Contains(log.Lines, l => l.StartsWith($"云SDK初始化{word}"));
+                    Assert.Contains(log.Lines, l => l.Contains($"WebViewForm created with cloudClient: {serverUp}, success: {serverUp}"));
+                }
+                finally
+                {
+                    foreach (var f in Application.OpenForms.OfType<WebViewForm>().ToList()) f.Dispose();
+                }
+            }
+        }
+
+        private static CloudStreamClient StartedClient()
+        {
+            using var server = new StubServer();
+            var (p, appKey, partCode) = TestHost.Wait(SDKConfigurationService.GetCompleteSDKInitializationDataAsync(TestHost.Logger));
+            var client = new CloudStreamClient(TestHost.Logger);
+            Assert.True(client.Initialize(p!.ChannelCode!, p.Version, partCode!, appKey!));
+            return client;
+        }
+
+        private static JObject Ask(MainWindow window, string json)
+        {
+            string action = (string)JObject.Parse(json)["action"]!;
+            int from = window.Output.ToString().Length;
+            window.Send(json);
+            return window.Output.ToString().Substring(from).Split('\n')
+                .Where(l => l.StartsWith("[webview] postJson {\"Action\""))
+                .Select(l => JObject.Parse(l.Substring("[webview] postJson ".Length)))
+                .Last(r => (string)r["Action"]! == action);
+        }
+
+        [Theory]
+        [InlineData("u1", true, "\"user_name\":\"u1\"")]
+        [InlineData("", false, "用户名不能为空")]
+        public void LoginIsAnsweredWithTheAccountOrTheSdkError(string user, bool ok, string text)
+        {
+            using var client = StartedClient();
+            using var window = new MainWindow(client);
+            var reply = Ask(window, $"{{\"action\":\"login\",\"userName\":\"{user}\",\"signToken\":\"t\",\"requestId\":\"r1\"}}");
+            Assert.Equal(ok, (bool)reply["Success"]!);
+            Assert.Equal("r1", (string)reply["RequestId"]!);
+            Assert.Contains(text, ok ? (string)reply["Data"]! : (string)reply["Error"]!);
+        }
+
+        [Fact]
+        public void ConnectFlowReachesTheSdkAndForwardsItsEventsToThePage()
+        {
+            using var client = StartedClient();
+            using var window = new MainWindow(client);
+            Assert.True((bool)Ask(window, "{\"action\":\"setUserInfo\",\"account\":\"acc\"}")["Success"]!);
+            Assert.True((bool)Ask(window, "{\"action\":\"login\",\"userName\":\"u1\"}")["Success"]!);
+            Assert.Contains("本地线路1", (string)Ask(window, "{\"action\":\"getIDCList\",\"productCode\":\"p1\"}")["Data"]!["data"]!);
+
+            var connect = Ask(window, "{\"action\":\"connectServer\",\"productCode\":\"p1\",\"gameMark\":\"g\",\"isTimeSlot\":true}");
+            Assert.True((bool)connect["Success"]!, (string)connect["Error"]);
+            TestHost.PumpUntil(() => window.Output.ToString().Contains("[webview] postJson {\"type\":\"sdkMessage\""));
+            var output = window.Output.ToString();
+            Assert.Contains("[webview] script updateProgress(20)", output);
+            Assert.Contains("[webview] script updateStatus(\"等待用户确认是否继续...\")", output);
+            Assert.Contains("serverReady", output);
+            Assert.Equal(1, (int)Ask(window, "{\"action\":\"getConnectStatus\",\"productCode\":\"p1\"}")["Data"]!["data"]!);
+            Assert.Contains("\"status\":1", (string)Ask(window, "{\"action\":\"getProductStatus\"}")["Data"]!["data"]!);
+
+            Assert.True((bool)Ask(window, "{\"action\":\"disconnectServer\"}")["Success"]!);
+            Assert.Equal(0, (int)Ask(window, "{\"action\":\"getConnectStatus\",\"productCode\":\"p1\"}")["Data"]!["data"]!);
+            Assert.True((bool)Ask(window, "{\"action\":\"logout\"}")["Success"]!);
+            Assert.Contains("未登录", (string)Ask(window, "{\"action\":\"getProductStatus\"}")["Error"]!);
+        }
+
+        [Fact]
+        public void WithoutAnSdkTheStatusSaysSoAndTheSessionContextIsStillKept()
+        {
+            using var window = new MainWindow();
+            var status = Ask(window, "{\"action\":\"getInitializationStatus\"}");
+            Assert.False((bool)status["Data"]!["IsInitialized"]!);
+            Assert.Equal("SDK未初始化", (string)Ask(window, "{\"action\":\"connectServer\",\"productCode\":\"p1\"}")["Error"]!);
+
+            Ask(window, "{\"action\":\"setSessionContext\",\"requestId\":\"r9\",\"recoverUrl\":\"127.0.0.1/back\"," +
+                "\"auth\":{\"token\":\"tk\",\"uid\":7},\"sessionData\":\"{\\\"a\\\":1}\",\"recoverData\":null}");
+            Assert.Equal("127.0.0.1/back", CloudSessionContext.RecoverUrl);
+            Assert.Equal("{\"token\":\"tk\",\"uid\":7}", CloudSessionContext.AuthJson);
+            Assert.Equal("{\"a\":1}", CloudSessionContext.SessionDataJson);
+            Assert.Null(CloudSessionContext.RecoverDataJson);
+            Assert.Equal("r9", CloudSessionContext.RequestId);
+        }
+    }
+}
