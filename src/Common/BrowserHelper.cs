@@ -16,7 +16,13 @@ namespace selrivia.CloudCpmputerN.Common
                     log?.Invoke("[BrowserHelper] URL为空，无法打开外部浏览器");
                     return false;
                 }
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = useShellExecute });
+                // Mono does not hand a URL to the desktop's handler through ShellExecute, so on Unix
+                // that handler (xdg-open) is named.
+                var startInfo = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", $"\"{url}\"")
+                    : new ProcessStartInfo(url);
+                startInfo.UseShellExecute = useShellExecute;
+                Process.Start(startInfo);
                 log?.Invoke($"[BrowserHelper] 已交给默认程序打开: {url}");
                 return true;
             }

@@ -65,7 +65,7 @@ namespace selrivia.CloudCpmputerN.Update
                     return false;
                 }
                 cachedInfo = result.Data.Data?.Info;
-                bool newer = cachedInfo != null && cachedInfo.VersionCode > Versions.GetCurrentVersionCode();
+                bool newer = IsNewer(cachedInfo);
                 logger?.LogMessage($"[UpdateManager] 服务器版本: {cachedInfo?.VersionCode}, 当前版本: {Versions.GetCurrentVersionCode()}, 有更新: {newer}");
                 return newer;
             }
@@ -77,6 +77,8 @@ namespace selrivia.CloudCpmputerN.Update
         }
 
         public UpdateInfo? GetCachedUpdateInfo() => cachedInfo;
+
+        private static bool IsNewer(UpdateInfo? info) => info != null && info.VersionCode > Versions.GetCurrentVersionCode();
 
         public void ShowUpdateWindow() => OnUi(() =>
         {
@@ -131,7 +133,8 @@ namespace selrivia.CloudCpmputerN.Update
             try
             {
                 CloseUpdateWindow();
-                if (!await CheckForUpdatesAsync()) throw new InvalidOperationException("没有可用的更新");
+                // The package offered by the last check is the one installed.
+                if (!IsNewer(cachedInfo) && !await CheckForUpdatesAsync()) throw new InvalidOperationException("没有可用的更新");
                 var info = cachedInfo!;
                 var package = await downloader.DownloadFileAsync(info.DownloadUrl, WorkDir);
                 if (!downloader.VerifyFileMd5(package, info.Md5))

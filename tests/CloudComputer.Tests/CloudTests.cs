@@ -20,6 +20,7 @@ namespace CloudComputer.Tests
             public void LogError(string message) => LogMessage(message);
             public void LogFatal(string message) => LogMessage(message);
             public bool IsEnabled(LogLevel level) => true;
+            public bool Has(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
         }
 
         [Theory]
@@ -31,12 +32,14 @@ namespace CloudComputer.Tests
             using (serverUp ? new StubServer() : null)
             using (var form = new StartupForm(log))
             {
-                TestHost.Wait(new ApplicationRuntime(log).InitializeAsync(form).ContinueWith(t => true));
+                // As ApplicationRuntime.Lunch joins them: the shown splash asks for the initialisation.
+                form.OnInitializationRequested += () => _ = new ApplicationRuntime(log).InitializeAsync(form);
+                form.Show();
                 try
                 {
-                    var word = serverUp ? "成功" : "失败";
-                    Assert.Contains(log.Lines, l => l.StartsWith($"云SDK初始化{word}"));
-                    Assert.Contains(log.Lines, l => l.Contains($"WebViewForm created with cloudClient: {serverUp}, success: {serverUp}"));
+                    TestHost.PumpUntil(() => log.Has("WebViewForm shown"), 20000);
+                    Assert.True(log.Has($"云SDK初始化{(serverUp ? "成功" : "失败")}"));
+                    Assert.True(log.Has($"WebViewForm created with cloudClient: {serverUp}, success: {serverUp}"));
                 }
                 finally
                 {

@@ -39,7 +39,7 @@ namespace CloudComputer.Tests
         }
 
         [Fact]
-        public void Browser_NavigateToHtmlPath_ThenGoBackOffHomeHostIsCancelled()
+        public void Browser_NavigateByPath_ThenGoBackOffTheHomeHostIsCancelled()
         {
             using var w = new MainWindow();
             var home = w.Form.WebView.Source!.AbsoluteUri;
@@ -49,9 +49,11 @@ namespace CloudComputer.Tests
 
             w.Send($"{{\"action\":\"navigate\",\"url\":\"{page}\"}}");
             TestHost.PumpUntil(() => w.Output.ToString().Contains($"[webview] navigated {target} ok"));
+            w.Send("{\"action\":\"navigate\",\"url\":\"index.html\"}"); // found under html/
+            TestHost.PumpUntil(() => w.Form.WebView.Source!.AbsoluteUri == home);
             w.Send("{\"action\":\"goBack\"}");
-            TestHost.PumpUntil(() => w.Output.ToString().Contains($"[webview] cancelled {home}"));
-            Assert.Equal(target, w.Form.WebView.Source!.AbsoluteUri);
+            TestHost.PumpUntil(() => w.Output.ToString().Contains($"[webview] cancelled {target}"));
+            Assert.Equal(home, w.Form.WebView.Source!.AbsoluteUri);
             File.Delete(page);
         }
 
@@ -81,13 +83,14 @@ namespace CloudComputer.Tests
             try
             {
                 using var w = new MainWindow();
-                w.Send("{\"action\":\"openExternalBrowser\",\"url\":\"https://example.com/a?b=1\",\"requestId\":\"o1\"}");
-                Assert.True((bool)Reply(w, "o1")["Success"]);
+                w.Send("{\"action\":\"openExternalBrowser\",\"url\":\"https://example.com/a?b=1\"}");
+                Assert.True((bool)Replies(w).Single()["Success"]);
                 TestHost.PumpUntil(() => File.ReadAllText(log) == "https://example.com/a?b=1\n");
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("XDG_OPEN_LOG", null);
                 File.Delete(log);
             }
         }

@@ -58,6 +58,7 @@ namespace CloudComputer.Tests
             var watch = Stopwatch.StartNew();
             while (true)
             {
+                if (process.HasExited) throw new InvalidOperationException($"stub server exited: port {Port} in use?");
                 try { using var client = new TcpClient("127.0.0.1", Port); return; }
                 catch (SocketException) when (watch.ElapsedMilliseconds < 20000) { Thread.Sleep(100); }
             }

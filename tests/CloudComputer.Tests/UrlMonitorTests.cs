@@ -74,12 +74,14 @@ namespace CloudComputer.Tests
         }
 
         [Fact]
-        public void BackToAnotherHostThanTheHomeOneIsCancelled()
+        public void BackOrForwardStaysOnTheHomeHostOnly()
         {
-            Navigate("http://a.example/");
+            Navigate("http://web.belteren.example/a");
             Navigate("http://b.example/");
             w.Send("{\"action\":\"goBack\"}");
-            TestHost.PumpUntil(() => Out.Contains("[webview] cancelled http://a.example/"));
+            TestHost.PumpUntil(() => Count("[webview] navigated http://web.belteren.example/a ok") == 2);
+            w.Send("{\"action\":\"goForward\"}");
+            TestHost.PumpUntil(() => Out.Contains("[webview] cancelled http://b.example/"));
         }
 
         [Theory]
