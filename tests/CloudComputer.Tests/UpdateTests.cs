@@ -64,7 +64,7 @@ namespace CloudComputer.Tests
             using var window = new MainWindow();
             window.Send("{\"action\":\"checkUpdateAvailable\"}");
             var reply = window.Output.ToString().Split('\n').Last(l => l.Contains("postJson") && l.Contains("checkUpdateAvailable"));
-            Assert.Contains($"\"data\":{(expected ? "true" : "false")}", reply);
+            Assert.Contains($"\"Data\":{(expected ? "true" : "false")}", reply);
         }
 
         [Theory]
