@@ -9,27 +9,12 @@ namespace CloudComputer.Tests
 {
     public class CloudTests
     {
-        private sealed class RecordingLogger : ILogger
-        {
-            public readonly List<string> Lines = new List<string>();
-            public void LogMessage(string message) { lock (Lines) Lines.Add(message); }
-            public void LogMessage(LogLevel level, string message) => LogMessage(message);
-            public void LogDebug(string message) => LogMessage(message);
-            public void LogInfo(string message) => LogMessage(message);
-            public void LogWarning(string message) => LogMessage(message);
-            public void LogError(string message) => LogMessage(message);
-            public void LogFatal(string message) => LogMessage(message);
-            public bool IsEnabled(LogLevel level) => true;
-            public bool Has(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
-        }
-
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void StartupInitialisesTheSdkAgainstTheServerAndCompletesEitherWay(bool serverUp)
+        // The failure case (no server) is ProgramTests' Lunch test.
+        [Fact]
+        public void StartupInitialisesTheSdkAgainstTheServer()
         {
             var log = new RecordingLogger();
-            using (serverUp ? new StubServer() : null)
+            using (new StubServer())
             using (var form = new StartupForm(log))
             {
                 // As ApplicationRuntime.Lunch joins them: the shown splash asks for the initialisation.
@@ -38,8 +23,8 @@ namespace CloudComputer.Tests
                 try
                 {
                     TestHost.PumpUntil(() => log.Has("WebViewForm shown"), 20000);
-                    Assert.True(log.Has($"云SDK初始化{(serverUp ? "成功" : "失败")}"));
-                    Assert.True(log.Has($"WebViewForm created with cloudClient: {serverUp}, success: {serverUp}"));
+                    Assert.True(log.Has("云SDK初始化成功: appKey=stub-app-key-0001, partCode=stub-partner-01"));
+                    Assert.True(log.Has("WebViewForm created with cloudClient: True, success: True"));
                 }
                 finally
                 {

@@ -53,6 +53,7 @@ namespace CloudComputer.Tests
         public void LunchShowsTheMainWindowAfterTheSplashEvenWhenInitialisationFails()
         {
             // No stub server runs here, so the certificate request fails.
+            var log = new RecordingLogger();
             var watch = Stopwatch.StartNew();
             WebViewForm? shown = null;
             var splashVisible = true;
@@ -65,12 +66,14 @@ namespace CloudComputer.Tests
             };
             poll.Start();
 
-            Assert.Equal(0, new ApplicationRuntime(TestHost.Logger).Lunch());
+            Assert.Equal(0, new ApplicationRuntime(log).Lunch());
 
             poll.Dispose();
             Assert.NotNull(shown);
             Assert.True(watch.ElapsedMilliseconds >= 5000);
             Assert.False(splashVisible);
+            Assert.True(log.Has("云SDK初始化失败"));
+            Assert.True(log.Has("WebViewForm created with cloudClient: False, success: False"));
             shown!.Dispose();
         }
 

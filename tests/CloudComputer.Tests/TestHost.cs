@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using selrivia.CloudCpmputerN;
 using selrivia.CloudCpmputerN.CloudSDK;
@@ -103,5 +104,20 @@ namespace CloudComputer.Tests
             Console.SetOut(originalOut);
             Form.Dispose();
         }
+    }
+
+    /// <summary>A logger that keeps its lines, for tests that read what the program logged.</summary>
+    internal sealed class RecordingLogger : ILogger
+    {
+        public readonly List<string> Lines = new List<string>();
+        public void LogMessage(string message) { lock (Lines) Lines.Add(message); }
+        public void LogMessage(LogLevel level, string message) => LogMessage(message);
+        public void LogDebug(string message) => LogMessage(message);
+        public void LogInfo(string message) => LogMessage(message);
+        public void LogWarning(string message) => LogMessage(message);
+        public void LogError(string message) => LogMessage(message);
+        public void LogFatal(string message) => LogMessage(message);
+        public bool IsEnabled(LogLevel level) => true;
+        public bool Has(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
     }
 }
