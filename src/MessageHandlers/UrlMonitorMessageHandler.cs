@@ -35,10 +35,8 @@ namespace selrivia.CloudCpmputerN.MessageHandlers
                 switch (action)
                 {
                     case "addUrlMonitorRule":
-                        // matchType is read as WebViewService.ParseMatchType reads the settings: "exact" (trimmed, any case) or else Contains
-                        string matchType = message.matchType;
-                        data = urlMonitorService.AddRule((string)message.pattern,
-                            string.Equals(matchType?.Trim(), "exact", StringComparison.OrdinalIgnoreCase) ? MatchType.Exact : MatchType.Contains,
+                        // matchType is read as the default rules in the settings are
+                        data = urlMonitorService.AddRule((string)message.pattern, WebViewService.ParseMatchType((string)message.matchType),
                             (string)message.builtInAction, (object)message.customData);
                         break;
                     case "removeUrlMonitorRule":

@@ -353,7 +353,7 @@ namespace selrivia.CloudCpmputerN.Services
         /// </summary>
         /// <param name="matchType">匹配类型字符串</param>
         /// <returns>匹配类型枚举</returns>
-        private MatchType ParseMatchType(string matchType)
+        internal static MatchType ParseMatchType(string matchType)
         {
             if (string.IsNullOrWhiteSpace(matchType))
             {
