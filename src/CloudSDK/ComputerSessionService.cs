@@ -25,7 +25,7 @@ namespace selrivia.CloudCpmputerN.CloudSDK {
         /// <summary>
         /// 启动计算机
         /// </summary>
-        public async Task<HttpResponseResult<ApiResponse<dynamic>>> StartSessionAsync(string auth, object data = null) {
+        public async Task<HttpResponseResult<ApiResponse<object>>> StartSessionAsync(string auth, object data = null) {
             string url = AppConfigManager.Instance.GetSdkConfig().SessionStart;
             // auth must be JSON text for an object carrying token and uid fields; each call reads
             // both and sends them as headers on the shared client.
@@ -35,7 +35,7 @@ namespace selrivia.CloudCpmputerN.CloudSDK {
             _http.AddHeader("X-Uid", (string)auth_D.uid);
             // The token is masked here so that only the URL and uid reach the log.
             _logger?.LogMessage($"调用接口: {url},token:***,uid:{auth_D.uid}");
-            return await _http.PostJsonAsync<ApiResponse<dynamic>>(url, data: data);
+            return await _http.PostJsonAsync<ApiResponse<object>>(url, data: data);
         }
         /// <summary>
         /// 关闭计算机

@@ -50,7 +50,7 @@ namespace CloudComputer.Common
                     client = new CloudStreamClient(logger);
                     success = await Task.Run(() => client.Initialize(parameters.ChannelCode!, parameters.Version, partCode!, appKey!));
                 }
-                logger.LogMessage($"云SDK初始化{(success ? "成功" : "失败")}: appKey={appKey}, partCode={partCode}");
+                logger.LogMessage($"云SDK初始化{(success ? "成功" : "失败")}: partCode={partCode}");
             }
             catch (Exception ex)
             {

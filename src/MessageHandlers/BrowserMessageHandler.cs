@@ -77,7 +77,7 @@ namespace selrivia.CloudCpmputerN.MessageHandlers
         {
             context.LogToFile("处理清除导航历史请求");
 
-            var success = true;
+            var success = await context.WebViewForm.ClearBackForwardHistoryAsync();
 
             return MessageHandleResult.Success(
                 CreateUnifiedResponse(

@@ -23,7 +23,7 @@ namespace CloudComputer.Tests
                 try
                 {
                     TestHost.PumpUntil(() => log.Has("WebViewForm shown"), 20000);
-                    Assert.True(log.Has("云SDK初始化成功: appKey=stub-app-key-0001, partCode=stub-partner-01"));
+                    Assert.True(log.Has("云SDK初始化成功: partCode=stub-partner-01"));
                     Assert.True(log.Has("WebViewForm created with cloudClient: True, success: True"));
                 }
                 finally

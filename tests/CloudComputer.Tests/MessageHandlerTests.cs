@@ -54,6 +54,12 @@ namespace CloudComputer.Tests
             w.Send("{\"action\":\"goBack\"}");
             TestHost.PumpUntil(() => w.Output.ToString().Contains($"[webview] cancelled {target}"));
             Assert.Equal(home, w.Form.WebView.Source!.AbsoluteUri);
+
+            w.Send("{\"action\":\"clearBackHistory\"}");
+            Assert.True((bool)Replies(w).Single(r => (string)r["Action"] == "clearBackHistory")["Success"]);
+            var from = w.Output.ToString().Length;
+            w.Send("{\"action\":\"goBack\"}"); // nothing is left to go back to
+            Assert.DoesNotContain("[webview] navigate ", w.Output.ToString().Substring(from));
             File.Delete(page);
         }
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Collections.Generic;
-using System.Net.Sockets;
 using selrivia.CloudCpmputerN;
 using selrivia.CloudCpmputerN.CloudSDK;
 using selrivia.CloudCpmputerN.Common.Log;
@@ -54,14 +53,15 @@ namespace CloudComputer.Tests
             var dll = Path.Combine(TestHost.RepoRoot, "stubs/server/bin/Debug/net10.0/StubServer.dll");
             var args = $"\"{dll}\" --port {Port}" + (updateDir == null ? "" : $" --update-dir \"{updateDir}\"");
             process = Process.Start(new ProcessStartInfo("dotnet", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
-            process.OutputDataReceived += (s, e) => { };
+            // Its own "listening" line, not a probe: a connection during HttpListener.Start crashes it on Linux.
+            var listening = new ManualResetEventSlim();
+            process.OutputDataReceived += (s, e) => { if (e.Data?.StartsWith("StubServer listening") == true) listening.Set(); };
             process.BeginOutputReadLine();
             var watch = Stopwatch.StartNew();
-            while (true)
+            while (!listening.Wait(100))
             {
                 if (process.HasExited) throw new InvalidOperationException($"stub server exited: port {Port} in use?");
-                try { using var client = new TcpClient("127.0.0.1", Port); return; }
-                catch (SocketException) when (watch.ElapsedMilliseconds < 20000) { Thread.Sleep(100); }
+                if (watch.ElapsedMilliseconds > 20000) throw new TimeoutException("stub server did not start");
             }
         }
 
