@@ -99,8 +99,10 @@ namespace selrivia.CloudCpmputerN
                     }
                 }
             }
-            catch (Exception)
-            {}
+            catch (Exception ex)
+            {
+                LoggerFactory.GetDefaultLogger().LogError("Form1 动画加载失败: " + ex.Message);
+            }
         }
 
         private void btnWebView_Click(object? sender, EventArgs e)

@@ -452,7 +452,7 @@ namespace selrivia.CloudCpmputerN
             try
             {
                 // Create a transparent 1x1 bitmap for the layered window
-                Bitmap dummyBitmap = new Bitmap(1, 1);
+                using Bitmap dummyBitmap = new Bitmap(1, 1);
                 using (Graphics g = Graphics.FromImage(dummyBitmap))
                 {
                     g.Clear(Color.Transparent);
@@ -567,7 +567,10 @@ namespace selrivia.CloudCpmputerN
                 // shows as a still image.
                 animationImage = Image.FromFile(filePath);
                 
-                SetBitmap(new Bitmap(animationImage));
+                using (var firstFrame = new Bitmap(animationImage))
+                {
+                    SetBitmap(firstFrame);
+                }
                 
                 isWebPAnimation = false;
                 
@@ -612,7 +615,10 @@ namespace selrivia.CloudCpmputerN
             }
             catch (Exception ex)
             {
+                // Without a main window the top-most splash would stay forever, so the program
+                // ends instead.
                 LogToFile("SwitchToWebView error: " + ex.Message);
+                Application.Exit();
             }
         }
 

@@ -239,6 +239,9 @@ namespace selrivia.CloudCpmputerN
         private static extern IntPtr CreateRoundRectRgn(int nLeftRect, int nTopRect, int nRightRect, int nBottomRect,
             int nWidthEllipse, int nHeightEllipse);
 
+        [DllImport("Gdi32.dll", EntryPoint = "DeleteObject")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         [DllImport("dwmapi.dll", EntryPoint = "DwmExtendFrameIntoClientArea")]
         public static extern int DwmExtendFrameIntoClientArea(IntPtr hWnd, ref MARGINS pMarInset);
 
@@ -441,8 +444,8 @@ namespace selrivia.CloudCpmputerN
         {
             if (webView?.CoreWebView2 == null) return;
 
-            // These scripts run once against the page loaded at this moment. Later navigations do
-            // not get these objects again.
+            // These scripts run in every document created from now on, so the main page and each
+            // later navigation get these objects.
             var sdkScript = @"
                 window.sdk = {
                     exit: function() {
@@ -543,11 +546,11 @@ namespace selrivia.CloudCpmputerN
             // Document requests are routed to the WebResourceRequested event, which has no handler
             // in this class.
             webView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.Document);
-            webView.CoreWebView2.ExecuteScriptAsync(sdkScript);
-            webView.CoreWebView2.ExecuteScriptAsync(windowScript);
-            webView.CoreWebView2.ExecuteScriptAsync(storageScript);
-            // The handler is attached after the scripts are queued; ExecuteScriptAsync is not
-            // awaited, so this line does not wait for them.
+            webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(sdkScript);
+            webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(windowScript);
+            webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(storageScript);
+            // The handler is attached after the scripts are queued; adding them is not awaited,
+            // so this line does not wait for them.
             webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
         }
 
@@ -1179,8 +1182,10 @@ namespace selrivia.CloudCpmputerN
                 var region = CreateRoundRectRgn(0, 0, Width, Height, cornerRadius, cornerRadius);
                 if (region != IntPtr.Zero)
                 {
-                    // The Form takes ownership of the region. A new one is built on every resize.
+                    // Region.FromHrgn copies the region, so the native handle is deleted after it.
+                    // A new one is built on every resize.
                     Region = Region.FromHrgn(region);
+                    DeleteObject(region);
                 }
 
                 // Windows 11 上设置系统窗口圆角效果

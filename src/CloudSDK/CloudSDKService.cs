@@ -127,12 +127,9 @@ namespace selrivia.CloudCpmputerN.CloudSDK
             {
                 logger.LogMessage("开始异步初始化SDK流程");
                 
-                // The new client replaces the old one without unsubscribing the old client's
-                // handlers, so calling this more than once leaves the old client wired to this
-                // service.
-                cloudClient = new CloudStreamClient(null);
-                cloudClient.OnMessage += CloudClient_OnMessage;
-                cloudClient.OnConnecting += CloudClient_OnConnecting;
+                // The new client replaces the old one through SetCloudClient, which unsubscribes
+                // the old client's handlers, so only the new client stays wired to this service.
+                SetCloudClient(new CloudStreamClient(null));
 
                 var result = cloudClient.Initialize(channelCode, version, partCode, appKey);
                 
@@ -171,9 +168,19 @@ namespace selrivia.CloudCpmputerN.CloudSDK
         /// </summary>
         public void SetCloudClient(CloudStreamClient client)
         {
-            // A client set here is not given this service's OnMessage or OnConnecting handlers, so
-            // its callbacks do not reach the events.
+            // The previous client loses this service's handlers and the new one gets them, so only
+            // its callbacks reach the events.
+            if (this.cloudClient != null)
+            {
+                this.cloudClient.OnMessage -= CloudClient_OnMessage;
+                this.cloudClient.OnConnecting -= CloudClient_OnConnecting;
+            }
             this.cloudClient = client;
+            if (client != null)
+            {
+                client.OnMessage += CloudClient_OnMessage;
+                client.OnConnecting += CloudClient_OnConnecting;
+            }
         }
 
         /// <summary>

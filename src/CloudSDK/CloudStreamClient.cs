@@ -345,10 +345,14 @@ public class CloudStreamClient : IDisposable
             throw new InvalidOperationException("SDK未初始化");
         }
 
-        // The native return code is ignored. If the call fails, the caller gets whatever the
-        // library wrote to the status value.
-        CloudStreamSDK.GetConnectStatus(_token!, out int pStatus, productCode);
-        return pStatus;
+        int result = CloudStreamSDK.GetConnectStatus(_token!, out int pStatus, productCode);
+        if (result == 0)
+        {
+            return pStatus;
+        }
+
+        var (errType, errCode, errMsg) = CloudStreamSDK.GetLastError();
+        throw new Exception($"获取连接状态失败: {errType} - {errCode} - {errMsg}");
     }
 
     /// <summary>
@@ -383,7 +387,8 @@ public class CloudStreamClient : IDisposable
 
     /// <summary>
     /// The URL comes from native code. Only absolute http or https addresses reach the shell, so
-    /// other schemes are never launched by file association.
+    /// other schemes are never launched by file association. A failure to start the browser is
+    /// logged, never thrown back into the native caller.
     /// </summary>
     private void OnOpenUrlCallback(string url)
     {
@@ -400,7 +405,14 @@ public class CloudStreamClient : IDisposable
             FileName = uri.AbsoluteUri,
             UseShellExecute = true
         };
-        Process.Start(processInfo);
+        try
+        {
+            Process.Start(processInfo);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogMessage(LogLevel.Error, $"[OnOpenUrlCallback] 打开URL失败: {url} - {ex.Message}");
+        }
     }
 
     private int OnConnectingCallback(int iStep, IntPtr pMsgBuf, int iLen)

@@ -93,7 +93,7 @@ namespace selrivia.CloudCpmputerN.CloudSDK
             try
             {
                 // 使用HttpClientService发送POST请求
-                var httpService = new HttpClientService(null, 30);
+                using var httpService = new HttpClientService(null, 30);
                 // Sets the same 30-second timeout that is already passed to the constructor.
                 httpService.SetTimeout(30); // 设置30秒超时
 

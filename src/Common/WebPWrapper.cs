@@ -66,8 +66,8 @@ namespace selrivia.CloudCpmputerN.Common
                         // 处理动画帧
                         if (image.Frames.Count > 1)
                         {
-                            // Each multi-frame load replaces the stored frames but does not
-                            // dispose the old bitmaps.
+                            // Each multi-frame load replaces the stored frames and disposes the
+                            // old bitmaps, including a first frame handed out before.
                             LoadAnimationFrames(image);
                             // The returned first frame stays owned by the wrapper and becomes
                             // invalid once the wrapper is disposed.
@@ -100,6 +100,7 @@ namespace selrivia.CloudCpmputerN.Common
         {
             // A failed frame is skipped, so frame indexes can fall out of step with those in the
             // source image.
+            animationFrames?.ForEach(oldFrame => oldFrame?.Dispose());
             animationFrames?.Clear();
             frameDelays?.Clear();
 
@@ -161,15 +162,15 @@ namespace selrivia.CloudCpmputerN.Common
                         var bitmap = ConvertToBitmap(tempImage);
                         if (bitmap != null)
                         {
-                            // 设置透明处理
-                            bitmap.MakeTransparent(System.Drawing.Color.White);
+                            // The frame keeps its own alpha channel; white pixels stay white.
                             animationFrames?.Add(bitmap);
                             Console.WriteLine($"Successfully loaded frame {i}");
                         }
                         else
                         {
                             // No exception is thrown on this path, so the delay already added
-                            // stays and frameDelays outgrows animationFrames.
+                            // is removed here to keep frameDelays in step with animationFrames.
+                            frameDelays?.RemoveAt(frameDelays.Count - 1);
                             Console.WriteLine($"Failed to convert frame {i} to bitmap");
                         }
                     }

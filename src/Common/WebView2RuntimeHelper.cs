@@ -174,13 +174,11 @@ namespace selrivia.CloudCpmputerN.Common
             // 可能的安装文件位置
             string[] candidatePaths = {
                 Path.Combine(AppContext.BaseDirectory, "WebView2", "MicrosoftEdgeWebview2Setup.exe"),
-                Path.Combine(AppContext.BaseDirectory, "MicrosoftEdgeWebview2Setup.exe"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "MicrosoftEdgeWebview2Setup.exe"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "MicrosoftEdgeWebview2Setup.exe")
+                Path.Combine(AppContext.BaseDirectory, "MicrosoftEdgeWebview2Setup.exe")
             };
 
-            // Paths are searched in order: app folder first, then the user's desktop and Downloads
-            // folders.
+            // Only the app folder is searched: the installer runs elevated, so a file that any
+            // program could drop on the desktop or in Downloads is never taken.
             foreach (var fullPath in candidatePaths)
             {
                 if (File.Exists(fullPath))

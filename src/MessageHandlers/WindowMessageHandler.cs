@@ -259,14 +259,14 @@ namespace selrivia.CloudCpmputerN.MessageHandlers
                     context.LogToFile("在UI线程中执行隐藏到托盘");
                     try
                     {
-                        // HideToTray failures are caught here, inside the callback. So the outer
-                        // code still builds the success response "hidden to tray" even when hiding
-                        // failed. Only the log shows the failure.
+                        // A HideToTray failure is logged and rethrown, so the outer catch answers
+                        // the page with a failure instead of "hidden to tray".
                         context.WebViewForm.HideToTray();
                     }
                     catch (Exception ex)
                     {
                         context.LogToFile($"隐藏到托盘失败: {ex.Message}");
+                        throw;
                     }
                 }, "uiAction");
 

@@ -247,11 +247,10 @@ namespace selrivia.CloudCpmputerN.Services
                         var consumedCoins=string.Empty;
                         using var svc = new ComputerSessionService(_logger);
                         var resp = await svc.DestroySessionAsync(CloudSessionContext.AuthJson,recoverData);
-                        // These reads assume the destroy response carries Data.Data with both
-                        // fields. A missing field throws into the outer catch, and then the window
-                        // is never restored.
-                        sessionDuration=(string)resp.Data.Data.sessionDurationDesc;
-                        consumedCoins=(string)resp.Data.Data.consumedCoins;
+                        // A failed destroy or a reply without Data.Data leaves both fields empty;
+                        // the window is still restored and the recover URL still opened.
+                        sessionDuration=(string)resp.Data?.Data?.sessionDurationDesc;
+                        consumedCoins=(string)resp.Data?.Data?.consumedCoins;
                         _logger.LogMessage($"[UrlMonitorService] DestroySessionAsync: {(resp.IsSuccess ? "成功" : "失败")} 状态={resp.StatusCode},sessionDuration:{sessionDuration},consumedCoins:{consumedCoins}" );
  
                         // 根据 destroy 后的 recoverUrl 导航并加查询参数
@@ -268,10 +267,10 @@ namespace selrivia.CloudCpmputerN.Services
                             target += (target.Contains("?") ? "&" : "?")
                                 + $"sessionDuration={sessionDuration}&consumedCoins={consumedCoins}&type=1";
  
-                            _webViewForm.BeginInvoke(new Action(() =>
+                            _webViewForm.BeginInvoke(new Action(async () =>
                             {
                                 _webViewForm.RestoreWindow();
-                                _webViewForm.NavigateAndClearHistoryAsync(target);
+                                await _webViewForm.NavigateAndClearHistoryAsync(target);
                             }));
                         }
                         else

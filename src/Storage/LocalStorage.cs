@@ -23,6 +23,7 @@ namespace selrivia.CloudCpmputerN.Storage
         /// threads at once.
         /// </summary>
         private static Dictionary<string, string> _storageData;
+        private static bool _loadFailed;
         
         /// <summary>
         /// The directory is created before loading, so the first SetItem can write the file without
@@ -86,7 +87,10 @@ namespace selrivia.CloudCpmputerN.Storage
                             // 转换值为字符串，处理可能的JsonElement对象
                             var value = kvp.Value?.ToString() ?? "";
                             // 如果值被保存为JSON字符串（带引号），移除引号
-                            if (value.StartsWith("\"") && value.EndsWith("\"") && value.Length > 1)
+                            // A string element is already unquoted by ToString, so quotes it
+                            // still has are part of the saved value and are kept.
+                            if (kvp.Value is not JsonElement { ValueKind: JsonValueKind.String }
+                                && value.StartsWith("\"") && value.EndsWith("\"") && value.Length > 1)
                             {
                                 // Strips one pair of surrounding quotes, for example "\"abc\""
                                 // becomes "abc". The Length > 1 check keeps a lone "\"" from being
@@ -105,8 +109,9 @@ namespace selrivia.CloudCpmputerN.Storage
                     // 如果读取失败，返回空字典
                     Console.WriteLine("加载存储文件失败: " + ex.Message);
                     Console.WriteLine($"异常详情: {ex}");
-                    // An unreadable or malformed file gives an empty store. The next write then
-                    // replaces the file with only the new contents.
+                    // An unreadable or malformed file gives an empty store. The next save first
+                    // copies the file to localStorage.json.bak, so what it held is not lost.
+                    _loadFailed = true;
                     return new Dictionary<string, string>();
                 }
             }
@@ -131,7 +136,13 @@ namespace selrivia.CloudCpmputerN.Storage
                 });
                 // Saving rewrites the whole file. A failure is only written to the console, and
                 // the in-memory value stays changed, so memory and disk can differ until the next
-                // successful save.
+                // successful save. A file that could not be loaded is kept as a backup first; while
+                // that copy fails, the file is not overwritten.
+                if (_loadFailed && File.Exists(StorageFilePath))
+                {
+                    File.Copy(StorageFilePath, StorageFilePath + ".bak", true);
+                    _loadFailed = false;
+                }
                 File.WriteAllText(StorageFilePath, jsonContent);
             }
             catch (Exception ex)

@@ -115,6 +115,7 @@ namespace selrivia.CloudCpmputerN.UI
             _targetForm.SizeChanged += delegate
             {
                 UpdateSizeAndLocation();
+                UpdateShadow();
             };
             _targetForm.VisibleChanged += delegate
             {

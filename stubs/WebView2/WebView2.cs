@@ -68,6 +68,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly WinForms.WebView2 view;
         private readonly SynchronizationContext sync;
         private readonly List<string> history = new List<string>();
+        private readonly List<string> documentScripts = new List<string>();
         private int index = -1;
         private Thread? reader;
 
@@ -109,6 +110,7 @@ namespace Microsoft.Web.WebView2.Core
                     target = history.Count - 1;
                 }
                 index = Math.Min(target, history.Count - 1);
+                documentScripts.ForEach(script => Log("script " + script));
                 var u = new Uri(uri);
                 bool ok = !u.IsFile || File.Exists(u.LocalPath);
                 Log("navigated " + uri + (ok ? " ok" : " failed"));
@@ -136,6 +138,12 @@ namespace Microsoft.Web.WebView2.Core
         {
             Log("script " + javaScript);
             return Task.FromResult("null");
+        }
+
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
+        {
+            documentScripts.Add(javaScript);
+            return Task.FromResult(documentScripts.Count.ToString());
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson) => Log("postJson " + webMessageAsJson);

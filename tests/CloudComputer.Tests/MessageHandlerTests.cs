@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using selrivia.CloudCpmputerN.Common;
+using selrivia.CloudCpmputerN.Storage;
 
 namespace CloudComputer.Tests
 {
@@ -38,6 +39,34 @@ namespace CloudComputer.Tests
                 Assert.Null(key?.GetValue(AutoStartHelper.EntryName));
         }
 
+        // A fresh application domain loads the storage file again, as the next start of the program does.
+        private static string? AfterRestart(CrossAppDomainDelegate action)
+        {
+            var domain = AppDomain.CreateDomain("restart", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(action);
+                return (string?)domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void Storage_AfterARestart_ValuesReadBackAsSavedAndAnUnreadableFileIsKept()
+        {
+            using (var w = new MainWindow())
+                w.Send("{\"action\":\"localStorage_setItem\",\"key\":\"quoted\",\"value\":\"\\\"q\\\"\"}");
+            Assert.Equal("\"q\"", AfterRestart(() => AppDomain.CurrentDomain.SetData("result", LocalStorage.GetItem("quoted"))));
+
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CloudComputer", "localStorage.json");
+            File.WriteAllText(file, "{\"theme\": \"da"); // cut short by an interrupted save
+            AfterRestart(() => LocalStorage.SetItem("k", "v"));
+            Assert.Equal("{\"theme\": \"da", File.ReadAllText(file + ".bak"));
+        }
+
         [Fact]
         public void Browser_NavigateByPath_ThenGoBackOffTheHomeHostIsCancelled()
         {
@@ -49,6 +78,9 @@ namespace CloudComputer.Tests
 
             w.Send($"{{\"action\":\"navigate\",\"url\":\"{page}\"}}");
             TestHost.PumpUntil(() => w.Output.ToString().Contains($"[webview] navigated {target} ok"));
+            var pageLog = w.Output.ToString().Substring(w.Output.ToString().IndexOf($"[webview] navigate {target}"));
+            Assert.Contains("[webview] script window.sdk = ", pageLog); // the page's bridges
+            Assert.Contains("[webview] script window.localStorage = ", pageLog);
             w.Send("{\"action\":\"navigate\",\"url\":\"index.html\"}"); // found under html/
             TestHost.PumpUntil(() => w.Form.WebView.Source!.AbsoluteUri == home);
             w.Send("{\"action\":\"goBack\"}");

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using CloudComputer.Common;
+using CloudComputer.Common.Log;
 using selrivia.CloudCpmputerN;
 using selrivia.CloudCpmputerN.CloudSDK;
 using selrivia.CloudCpmputerN.Common.Log;
@@ -28,12 +29,30 @@ namespace CloudComputer.Tests
         [Fact]
         public void FileLoggerRotatesAFileOverTheSizeLimit()
         {
-            var dir = NewFolder();
+            var dir = Directory.CreateDirectory(Path.Combine(NewFolder(), "app.log")).FullName; // only the file's own extension is rotated
             var config = new LoggerConfig { LogDirectory = dir, MaxFileSizeMB = 1 };
             File.WriteAllBytes(config.GetLogFilePath(), new byte[1024 * 1024 + 1]);
             new FileLogger(config).LogInfo("轮转后的第一行");
             Assert.Equal(2, Directory.GetFiles(dir, "BelteRen*.log").Length);
             Assert.Contains("轮转后的第一行", File.ReadAllText(config.GetLogFilePath()));
+        }
+
+        [Fact]
+        public void EventLogWrapperWritesAFatalMessageAsAnError()
+        {
+            // Mono keeps a local event log in the folder this variable names.
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + NewFolder());
+            try
+            {
+                new WindowsEventLoggerWrapper().LogMessage(LogLevel.Fatal, "服务已崩溃");
+                using var log = new EventLog("Application");
+                var entry = log.Entries.Cast<EventLogEntry>().Single(e => e.Message.Contains("服务已崩溃"));
+                Assert.Equal(EventLogEntryType.Error, entry.EntryType);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
         }
 
         [Fact]
@@ -104,7 +123,7 @@ namespace CloudComputer.Tests
             var original = File.ReadAllBytes(animation);
             try
             {
-                using (var gif = new Image<Rgba32>(8, 8))
+                using (var gif = new Image<Rgba32>(8, 8, new Rgba32(255, 255, 255)))
                 {
                     gif.Frames.AddFrame(new Image<Rgba32>(8, 8, new Rgba32(255, 0, 0)).Frames.RootFrame);
                     gif.Frames.AddFrame(new Image<Rgba32>(8, 8, new Rgba32(0, 0, 255)).Frames.RootFrame);
@@ -116,7 +135,8 @@ namespace CloudComputer.Tests
                 var label = form.Controls.OfType<Label>().Single();
                 TestHost.PumpUntil(() => label.Text == "1/3");
                 TestHost.PumpUntil(() => label.Text == "0/3");
-                Assert.True(File.Exists(Path.Combine(resources, "first.png")));
+                using (var first = new System.Drawing.Bitmap(Path.Combine(resources, "first.png")))
+                    Assert.Equal(System.Drawing.Color.White.ToArgb(), first.GetPixel(0, 0).ToArgb()); // white stays opaque
             }
             finally
             {

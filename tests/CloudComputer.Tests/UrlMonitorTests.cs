@@ -51,14 +51,16 @@ namespace CloudComputer.Tests
         public void ConnectedStartsTheSessionThatExitEndsWithDurationAndCoins()
         {
             using var server = new StubServer();
-            // Without a started session the server refuses the destroy: the reply has no data, so nothing is navigated.
+            // Without a started session the server refuses the destroy: the reply has no data, yet the window is
+            // restored and the recover URL opened, with nothing to report.
+            w.Form.WindowState = FormWindowState.Minimized;
             Navigate(Page + "exit");
-            Pump(1500);
-            Assert.DoesNotContain("type=1", Out);
+            TestHost.PumpUntil(() => Out.Contains("[webview] navigate " + Recover + "?sessionDuration=&consumedCoins=&type=1"));
+            Assert.Equal(FormWindowState.Normal, w.Form.WindowState);
 
             Navigate(Page + "connected");
             // The session start runs in the background; exit is repeated until it finds the session.
-            TestHost.PumpUntil(() => { Navigate(Page + "exit"); Pump(300); return Out.Contains("type=1"); }, 20000);
+            TestHost.PumpUntil(() => { Navigate(Page + "exit"); Pump(300); return Out.Contains("sessionDuration=0分"); }, 20000);
             Assert.Matches(@"\[webview\] navigate https://recover\.example/home\?sessionDuration=0分\d+秒&consumedCoins=0&type=1", Out);
         }
 

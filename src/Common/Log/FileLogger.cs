@@ -156,9 +156,9 @@ namespace selrivia.CloudCpmputerN.Common.Log
                 if (File.Exists(filePath))
                 {
                     var fileInfo = new FileInfo(filePath);
-                    // The product is int arithmetic, so it overflows for limits of 2048 MB or
-                    // more; 10 MB gives 10485760 bytes.
-                    return fileInfo.Length > config.MaxFileSizeMB * 1024 * 1024;
+                    // Long arithmetic, so limits of 2048 MB or more do not overflow; 10 MB gives
+                    // 10485760 bytes.
+                    return fileInfo.Length > (long)config.MaxFileSizeMB * 1024 * 1024;
                 }
             }
             catch
@@ -213,13 +213,15 @@ namespace selrivia.CloudCpmputerN.Common.Log
                 // 检查是否需要轮转
                 if (ShouldRotateFile(logFilePath))
                 {
-                    // Every ".log" in the path is replaced, including in a folder name; a file
+                    // Only the file's extension is replaced, not a ".log" in a folder name; a file
                     // rotated twice in the same second would hit an existing target, so the Move
-                    // throws and that message is dropped.
-                    var rotatedPath = logFilePath.Replace(".log", $"_{DateTime.Now:HHmmss}.log");
+                    // throws and that message is dropped. Rotated files are then held to the
+                    // retention setting, whether or not the log is split by date.
+                    var rotatedPath = Path.ChangeExtension(logFilePath, null) + $"_{DateTime.Now:HHmmss}.log";
                     if (File.Exists(logFilePath))
                     {
                         File.Move(logFilePath, rotatedPath);
+                        CleanupOldLogFiles();
                     }
                 }
 

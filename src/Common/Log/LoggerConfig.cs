@@ -161,17 +161,20 @@ namespace selrivia.CloudCpmputerN.Common.Log
         /// 保存配置到文件
         /// </summary>
         /// <param name="configPath">配置文件路径</param>
-        public void SaveToFile(string configPath)
+        /// <returns>是否保存成功</returns>
+        public bool SaveToFile(string configPath)
         {
             try
             {
                 var options = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
                 var json = System.Text.Json.JsonSerializer.Serialize(this, options);
                 File.WriteAllText(configPath, json);
+                return true;
             }
             catch
             {
-                // 配置保存失败，静默忽略
+                // 配置保存失败，返回 false
+                return false;
             }
         }
 

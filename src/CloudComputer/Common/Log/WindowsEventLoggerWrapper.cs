@@ -23,7 +23,7 @@ namespace CloudComputer.Common.Log
         }
         
         /// <summary>
-        /// Fatal has no case here and ends up as Information; LogFatal below writes it as an error.
+        /// Fatal goes through LogFatal below, which writes it as an error.
         /// </summary>
         public void LogMessage(LogLevel level, string message)
         {
@@ -36,6 +36,9 @@ namespace CloudComputer.Common.Log
                         break;
                     case LogLevel.Warning:
                         WindowsEventLogger.LogWarning($"[{_sourceName}] {message}", null);
+                        break;
+                    case LogLevel.Fatal:
+                        LogFatal(message);
                         break;
                     case LogLevel.Info:
                     // Debug and any unknown level are written as Information, the lowest event log
