@@ -331,7 +331,7 @@ namespace selrivia.CloudCpmputerN
                 // the service the core is ready.
                 await ConfigureWebView2Environment();
 
-                InjectJavaScriptInterfaces();
+                await InjectJavaScriptInterfaces();
 
                 NavigateToMainPage();
 
@@ -440,7 +440,7 @@ namespace selrivia.CloudCpmputerN
             webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
         }
 
-        private void InjectJavaScriptInterfaces()
+        private async Task InjectJavaScriptInterfaces()
         {
             if (webView?.CoreWebView2 == null) return;
 
@@ -546,11 +546,11 @@ namespace selrivia.CloudCpmputerN
             // Document requests are routed to the WebResourceRequested event, which has no handler
             // in this class.
             webView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.Document);
-            webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(sdkScript);
-            webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(windowScript);
-            webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(storageScript);
-            // The handler is attached after the scripts are queued; adding them is not awaited,
-            // so this line does not wait for them.
+            // Each add is awaited: only then is the script sure to run in the main page that is
+            // navigated to next.
+            await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(sdkScript);
+            await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(windowScript);
+            await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(storageScript);
             webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
         }
 
